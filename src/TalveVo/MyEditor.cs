@@ -9,7 +9,6 @@ using System.Security;
 using System.Linq.Expressions;
 using System.Web.UI.WebControls.WebParts;
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.Taxonomy;
 using Microsoft.SharePoint.Utilities;
 using System.Runtime.CompilerServices;
 using Microsoft.VisualBasic;

@@ -9,7 +9,6 @@ using System.IO;
 using System.Xml.XPath;
 using Microsoft.SharePoint.WebControls;
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.Security;
 using Microsoft.SharePoint.Utilities;
 using System.Web;
 using System.ComponentModel;
