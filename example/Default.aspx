@@ -18,6 +18,7 @@
 <html>
 <head runat="server">
     <title>TalveVo example</title>
+    <script src="/_layouts/15/sp.ui.dialog.js"></script>
 </head>
 <body>
     <form runat="server">

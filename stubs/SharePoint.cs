@@ -79,6 +79,27 @@ namespace Microsoft.SharePoint
             return WebAt(strUrl, true);
         }
 
+        public SPWeb OpenWeb(Guid gWebId)
+        {
+            SPWeb web = FindWeb(RootWeb, gWebId);
+            if (web == null)
+                throw new FileNotFoundException("There is no Web with the ID " + gWebId + ".");
+            return web;
+        }
+
+        private SPWeb FindWeb(SPWeb web, Guid id)
+        {
+            if (web.ID == id)
+                return web;
+            foreach (SPWeb subweb in web.GetSubwebsForCurrentUser())
+            {
+                SPWeb found = FindWeb(subweb, id);
+                if (found != null)
+                    return found;
+            }
+            return null;
+        }
+
         /// <summary>
         /// The web at the path, or with exact false the deepest web whose path begins it
         /// </summary>
@@ -140,6 +161,24 @@ namespace Microsoft.SharePoint
             foreach (XmlElement subweb in element.SelectNodes("web"))
                 webs.Add(new SPWeb(site, subweb, path + "/" + subweb.GetAttribute("name")));
             return webs;
+        }
+
+        /// <summary>
+        /// Writes the property bag back to the content file
+        /// </summary>
+        public void Update()
+        {
+            XmlNode old;
+            while ((old = element.SelectSingleNode("property")) != null)
+                element.RemoveChild(old);
+            foreach (DictionaryEntry entry in _AllProperties)
+            {
+                XmlElement property = element.OwnerDocument.CreateElement("property");
+                property.SetAttribute("key", entry.Key.ToString());
+                property.SetAttribute("value", Convert.ToString(entry.Value));
+                element.InsertBefore(property, element.SelectSingleNode("web"));
+            }
+            site.Save();
         }
 
         public void Dispose() { }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Specialized;
 using System.IO;
 using System.Net;
 using System.Text;
@@ -212,6 +213,25 @@ line two' template='1' logo='/logo/team.png' admin='false' id='22222222-0000-000
             Assert.DoesNotContain("class=AESMeditbutton", html);
             Assert.Contains("window.parent.document.getElementById('AEIF_3').height=document.getElementById('Sitemap').scrollHeight", html);
             Assert.DoesNotContain("AEIF_3", Get("type=Tiles&ifr=3&ih=200"));
+        }
+
+        [Fact]
+        public void TileSettingsDialogSavesTheColourIntoThePropertyBag()
+        {
+            string dialog = Url + "/_layouts/15/TalveVo/AEColor.aspx?webid=22222222-0000-0000-0000-000000000000";
+            Assert.Contains("AEColor.aspx?color=&webid=22222222-0000-0000-0000-000000000000&icon=&iconcolor=white", Get("type=Tiles&ControlMode=Edit"));
+            Assert.Contains("value=\"#ffffcc\"", Get("color=%23ffffcc", "/_layouts/15/TalveVo/AEColor.aspx"));
+            using (WebClient web = new WebClient())
+            {
+                NameValueCollection form = new NameValueCollection { { "color", "#ffffcc" }, { "icon", "Home" }, { "iconcolor", "black" } };
+                Assert.Contains("commonModalDialogClose(SP.UI.DialogResult.OK", Encoding.UTF8.GetString(web.UploadValues(dialog, form)));
+                string html = Get("type=Tiles&levels=0&options=symbols=1");
+                Assert.Contains(";background:#ffffcc;color:#444' title='Line one line two'", html);
+                Assert.Contains("<i style='color:black;font-size:24px' class='ms-Icon ms-Icon--Home'></i>", html);
+                form["color"] = "";
+                web.UploadValues(dialog, form);
+                Assert.Contains(";background:#0072C6' title='Line one line two'", Get("type=Tiles&levels=0"));
+            }
         }
     }
 }
