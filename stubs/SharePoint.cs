@@ -29,7 +29,7 @@ namespace Microsoft.SharePoint
                 if (context == null)
                 {
                     context = new SPContext();
-                    context._Site = new SPSite(http.Request.Path);
+                    context._Site = new SPSite(http.Request.Url.AbsoluteUri);
                     context._Web = context._Site.WebAt(http.Request.Path, false);
                     context._FormContext.FormMode = http.Request.QueryString["ControlMode"] == "Edit" ? SPControlMode.Edit : SPControlMode.Display;
                     http.Items[typeof(SPContext)] = context;
@@ -56,12 +56,12 @@ namespace Microsoft.SharePoint
         private string path;
 
         /// <summary>
-        /// An absolute URL, or the path of a web relative to the site
+        /// An absolute URL; a relative one throws, as in SharePoint
         /// </summary>
         public SPSite(string requestUrl)
         {
             url = HttpContext.Current.Request.Url.GetLeftPart(UriPartial.Authority);
-            path = requestUrl.StartsWith("http") ? new Uri(requestUrl).AbsolutePath : requestUrl;
+            path = new Uri(requestUrl).AbsolutePath;
             contentFile = HttpContext.Current.Server.MapPath(ConfigurationManager.AppSettings["TalveVoContent"]);
             content.Load(contentFile);
         }

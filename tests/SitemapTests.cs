@@ -123,7 +123,7 @@ line two' template='1' logo='/logo/team.png' admin='false' id='22222222-0000-000
         {
             Assert.Contains(">Projects</li>", Get("type=List&site=team"));
             Assert.Contains(">Alpha</li>", Get("type=List&levels=0&site=" + Url + "/team/projects"));
-            Assert.Contains("<b>'nowhere'</b> site not found!", Get("type=List&site=nowhere"));
+            Assert.Contains("<b>'&lt;i&gt;nowhere&lt;/i&gt;'</b> site not found!", Get("type=List&site=" + Uri.EscapeDataString("<i>nowhere</i>")));
             Directory.CreateDirectory(Path.Combine(Site, "team"));
             File.Copy(Path.Combine(Site, "Default.aspx"), Path.Combine(Site, "team", "Default.aspx"), true);
             string html = Get("type=List&levels=0", "/team/Default.aspx");
@@ -135,14 +135,17 @@ line two' template='1' logo='/logo/team.png' admin='false' id='22222222-0000-000
         [Fact]
         public void OptionsSetHeaderFooterClassRelativeUrlsAndCss()
         {
-            string html = Get("type=List&levels=0&css=.x{}&options=" + Uri.EscapeDataString("header=<h2>Sites</h2>|footer=Bye|wpclass=mine|relativeurls=1"));
+            string html = Get("type=List&levels=0&css=.x{}&options=" + Uri.EscapeDataString("header=<h2>Sites</h2>|footer=<b>Bye</b>|wpclass=mine|relativeurls=1"));
             Assert.Contains("<div id=\"Sitemap\" class=\"mine\">", html);
-            Assert.Contains("<h2>Sites</h2><li", html);
-            Assert.Contains("<div style='clear:both'>Bye</div>", html);
+            Assert.Contains("&lt;h2&gt;Sites&lt;/h2&gt;<li", html);
+            Assert.Contains("<div style='clear:both'>&lt;b&gt;Bye&lt;/b&gt;</div>", html);
             Assert.Contains("onClick='top.location.href=\"/team\"'", html);
             Assert.Contains("<style>.x{}</style>", Get("type=Tree&css=.x{}"));
-            Personalize("Options", "tilestyle=border:1px|iconcolor=red|symbols=1");
+            Assert.DoesNotContain("</style><b>", Get("type=Tree&css=" + Uri.EscapeDataString("</style><b>x</b>")));
+            Assert.DoesNotContain("x' onclick='y", Get("type=Tiles&levels=0&css=" + Uri.EscapeDataString("x' onclick='y")));
+            Personalize("Options", "header=<h2>Sites</h2>|tilestyle=border:1px|iconcolor=red|symbols=1");
             html = Get("type=Tiles&levels=0");
+            Assert.Contains("<h2>Sites</h2>", html);
             Assert.Contains("cursor:pointer;;border:1px;background:#0072C6", html);
             Assert.Contains("<i style='color:#123456", html);
         }
@@ -213,6 +216,7 @@ line two' template='1' logo='/logo/team.png' admin='false' id='22222222-0000-000
             Assert.DoesNotContain("class=AESMeditbutton", html);
             Assert.Contains("window.parent.document.getElementById('AEIF_3').height=document.getElementById('Sitemap').scrollHeight", html);
             Assert.DoesNotContain("AEIF_3", Get("type=Tiles&ifr=3&ih=200"));
+            Assert.DoesNotContain("AEIF_3')", Get("type=Tiles&ifr=" + Uri.EscapeDataString("3');alert(1);//")));
         }
 
         [Fact]

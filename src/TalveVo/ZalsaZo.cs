@@ -411,6 +411,10 @@ namespace TalveVo
                         if (trace)
                             dmp += "<li>" + eex.Message + "<br>" + eex.StackTrace;
                     }
+                    finally
+                    {
+                        subSite.Dispose();
+                    }
                 } // of foreach
                 return node;
             }
@@ -432,11 +436,13 @@ namespace TalveVo
             try
             {
                 SPSite aSite = null;
-                if (!string.IsNullOrEmpty(siteName))
+                if (!string.IsNullOrEmpty(siteName) && siteName.StartsWith("http"))
                     aSite = new SPSite(siteName);
                 else
                     aSite = SPContext.Current.Site;
                 string theSiteName = aSite.Url;
+                if (aSite != SPContext.Current.Site)
+                    aSite.Dispose();
                 if (trace)
                     dmp += "<li>Site URL=" + theSiteName;
                 if (aetrace < 3)
@@ -614,6 +620,10 @@ namespace TalveVo
                             {
                                 dmp += "<br>Web Access Denied Error:" + eex.Message + "<br>" + eex.StackTrace;
                             }
+                            finally
+                            {
+                                folder.Dispose();
+                            }
                         }
                     }
                     catch (System.UnauthorizedAccessException ueex)
@@ -658,7 +668,9 @@ namespace TalveVo
 
             if (HttpContext.Current.Request.QueryString["aetrace"] != null)
             {
-                aetrace = int.Parse(HttpContext.Current.Request.QueryString["aetrace"]);
+                int theTrace = 0;
+                if (int.TryParse(HttpContext.Current.Request.QueryString["aetrace"], out theTrace))
+                    aetrace = theTrace;
                 trace = true;
                 if (aetrace < 2)
                     return;
@@ -672,7 +684,7 @@ namespace TalveVo
 
             string options = _Options;
             if (HttpContext.Current.Request.QueryString["options"] != null)
-                options = this.Page.Request.QueryString["options"];
+                options = SPHttpUtility.HtmlEncode(this.Page.Request.QueryString["options"]);
 
             string[] allOptions = options.Split('|');
             foreach (string ops in allOptions)
@@ -733,7 +745,7 @@ namespace TalveVo
                         defaultIconColor = val;
                         break;
                     case "treelevel":
-                        treeLevel = int.Parse(val);
+                        int.TryParse(val, out treeLevel);
                         break;
                     case "wpclass":
                         wpclass = val;
@@ -777,22 +789,25 @@ namespace TalveVo
             {
                 string theType = HttpContext.Current.Request.QueryString["type"];
                 int theTypeNbr = 0;
+                ChartTypes theChartType = chartType;
                 if (int.TryParse(theType, out theTypeNbr))
                     chartType = (ChartTypes)theTypeNbr;
-                else
-                    chartType = (ChartTypes)Enum.Parse(typeof(ChartTypes), theType);
+                else if (Enum.TryParse(theType, out theChartType))
+                    chartType = theChartType;
             }
             if (trace)
                 dmp += "<li>ChartType=" + chartType;
             expandNodes = _ExpandNodes;
             if (HttpContext.Current.Request.QueryString["levels"] != null)
             {
-                expandNodes = int.Parse(HttpContext.Current.Request.QueryString["levels"]);
+                int theLevels = 0;
+                if (int.TryParse(HttpContext.Current.Request.QueryString["levels"], out theLevels))
+                    expandNodes = theLevels;
             }
             cssStyle = _CSSStyle;
             if (HttpContext.Current.Request.QueryString["css"] != null)
             {
-                cssStyle = HttpContext.Current.Request.QueryString["css"];
+                cssStyle = HttpContext.Current.Request.QueryString["css"].Replace("<", "\\3C ");
             }
             bool subsitesOnly = _SubsitesOnly;
             if (HttpContext.Current.Request.QueryString["allsites"] == "1")
@@ -824,8 +839,8 @@ namespace TalveVo
                 }
                 catch (Exception cex)
                 {
-                    lit += "<br><b>'" + siteName + "'</b> site not found!";
-                    dmp += "<li>Site not found:" + cex.Message;
+                    lit += "<br><b>'" + SPHttpUtility.HtmlEncode(siteName) + "'</b> site not found!";
+                    dmp += "<li>Site not found:" + SPHttpUtility.HtmlEncode(cex.Message);
                     return;
                 }
             }
@@ -840,68 +855,73 @@ namespace TalveVo
             string gTitle = spWeb.Title;
             string gDescription = spWeb.Description;
             string gIcon = spWeb.SiteLogoUrl;
-            if (!string.IsNullOrEmpty(siteName))
+            try
             {
-                if (hasNewSiteName)
-                    spSite.Dispose();
-                spWeb.Dispose();
-            }
+                #region Tree
+                if (chartType == ChartTypes.Tree)
+                {
+                    treeView = new TreeView();
+                    treeView.ShowLines = true;
+                    treeView.ExpandDepth = 0;
+                    treeView.CssClass = "ZalsaZo";
+                    treeView.LineImagesFolder = relativeIconPath;
 
-            #region Tree
-            if (chartType == ChartTypes.Tree)
-            {
-                treeView = new TreeView();
-                treeView.ShowLines = true;
-                treeView.ExpandDepth = 0;
-                treeView.CssClass = "ZalsaZo";
-                treeView.LineImagesFolder = relativeIconPath;
-
-                treeView.SelectedNodeChanged += new System.EventHandler(TreeView_SelectedNodeChanged);
-                treeView.ShowLines = false;
-                treeView.ExpandDepth = expandNodes;
-                treeView.SelectedNodeStyle.CssClass = "AETVactive";
-                TreeNode root = new TreeNode(@"<span class=AESMroot>" + gTitle + "</span>", "");
-                root.SelectAction = TreeNodeSelectAction.Expand;
-                this.ProcessWeb(spWeb, root);
-                treeView.Nodes.Add(root);
-                this.Controls.Add(treeView);
+                    treeView.SelectedNodeChanged += new System.EventHandler(TreeView_SelectedNodeChanged);
+                    treeView.ShowLines = false;
+                    treeView.ExpandDepth = expandNodes;
+                    treeView.SelectedNodeStyle.CssClass = "AETVactive";
+                    TreeNode root = new TreeNode(@"<span class=AESMroot>" + gTitle + "</span>", "");
+                    root.SelectAction = TreeNodeSelectAction.Expand;
+                    this.ProcessWeb(spWeb, root);
+                    treeView.Nodes.Add(root);
+                    this.Controls.Add(treeView);
+                    #endregion
+                    return;
+                }
                 #endregion
-                return;
-            }
-            #endregion
-            #region Orgchart
-            if (chartType == ChartTypes.Orgchart)
-            {
-                string theName = gComName;
-                if (string.IsNullOrEmpty(theName))
-                    theName = gTitle;
-                string theTitle = gTitle.Replace("'", "&#39;");
-                string theDesc = gDescription.Replace("'", "&#39;");
-                if (_ShowSiteIcon)
+                #region Orgchart
+                if (chartType == ChartTypes.Orgchart)
                 {
-                    iconStyle = @"style=""" + iconStyle + @"""";
-                    theTitle = "<img " + iconStyle + " src=\"" + gIcon + "\">" + theTitle;
+                    string theName = gComName;
+                    if (string.IsNullOrEmpty(theName))
+                        theName = gTitle;
+                    string theTitle = gTitle.Replace("'", "&#39;");
+                    string theDesc = gDescription.Replace("'", "&#39;");
+                    if (_ShowSiteIcon)
+                    {
+                        iconStyle = @"style=""" + iconStyle + @"""";
+                        theTitle = "<img " + iconStyle + " src=\"" + gIcon + "\">" + theTitle;
+                    }
+                    theDesc = Regex.Replace(theDesc, @"\r\n?|\n", " ");
+                    rowData = "[{v:'" + theName + "', f:'" + theTitle + "'},'', '" + theDesc + "']\n";
+                    ProcessWeb(spWeb, null);
+
+                    return;
                 }
-                theDesc = Regex.Replace(theDesc, @"\r\n?|\n", " ");
-                rowData = "[{v:'" + theName + "', f:'" + theTitle + "'},'', '" + theDesc + "']\n";
-                ProcessWeb(spWeb, null);
-
-                return;
-            }
 
 
-            #endregion
-            #region Tiles, List
-            if (chartType == ChartTypes.Tiles || chartType == ChartTypes.List)
-            {
-                iconStyle = "style='margin-top:8px;" + iconStyle +"'";
-                if (!string.IsNullOrEmpty(cssStyle))
+                #endregion
+                #region Tiles, List
+                if (chartType == ChartTypes.Tiles || chartType == ChartTypes.List)
                 {
-                    tileStyle += cssStyle;
+                    iconStyle = "style='margin-top:8px;" + iconStyle +"'";
+                    if (!string.IsNullOrEmpty(cssStyle))
+                    {
+                        tileStyle += SPHttpUtility.HtmlEncode(cssStyle);
+                    }
+                    ProcessWeb(spWeb, null);
                 }
-                ProcessWeb(spWeb, null);
+                #endregion
             }
-            #endregion
+            finally
+            {
+                if (!string.IsNullOrEmpty(siteName))
+                {
+                    if (hasNewSiteName)
+                        spSite.Dispose();
+                    spWeb.Dispose();
+                }
+            }
         }
 
         protected override void OnPreRender(EventArgs e)
@@ -1107,11 +1127,11 @@ namespace TalveVo
                 string iFrameNbr = HttpContext.Current.Request.QueryString["ifr"];
                 string paramIH = HttpContext.Current.Request.QueryString["ih"];
                 if (trace)
-                    dmp += "<li>ih=" + paramIH;
+                    dmp += "<li>ih=" + SPHttpUtility.HtmlEncode(paramIH);
                 if (string.IsNullOrEmpty(paramIH))
                 {
                     string fc = "<script type=\"text/javascript\">\n";
-                    fc += "window.onload=function() {window.parent.document.getElementById('AEIF_" + iFrameNbr + "').height=document.getElementById('" + this.ClientID + "').scrollHeight};\n";
+                    fc += "window.onload=function() {window.parent.document.getElementById('AEIF_" + HttpUtility.JavaScriptStringEncode(iFrameNbr) + "').height=document.getElementById('" + this.ClientID + "').scrollHeight};\n";
                     fc += "</script>\n";
                     writer.Write(fc);
                 }
