@@ -7,7 +7,6 @@ using System.Xml.Serialization;
 using System.Security.Permissions;
 using System.Security;
 using System.Linq.Expressions;
-using System.Web.UI.WebControls.WebParts;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Utilities;
 using System.Runtime.CompilerServices;
