@@ -380,7 +380,7 @@ namespace TalveVo
                                     btnb = "white";
                                 if (!customColor)
                                     theColor = "";
-                                string nURL = "javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + colorDialogUrl + theColor.Replace("#","%23") + "&webid=" + subSite.ID + "&icon=" + theIcon + "&iconcolor=" + theIconColor.Replace("#", "%23") + "', title:'Tile Settings', width:'400', dialogReturnValueCallback: function(dialogResult){SP.UI.ModalDialog.RefreshPage(dialogResult)}})}tdql1();event.stopPropagation();\"";
+                                string nURL = "javascript:function editTile(){SP.UI.ModalDialog.showModalDialog({url:'" + colorDialogUrl + theColor.Replace("#","%23") + "&webid=" + subSite.ID + "&icon=" + theIcon + "&iconcolor=" + theIconColor.Replace("#", "%23") + "', title:'Tile Settings', width:'400', dialogReturnValueCallback: function(dialogResult){SP.UI.ModalDialog.RefreshPage(dialogResult)}})}editTile();event.stopPropagation();\"";
                                 theTitle += "<div class=AESMeditbutton style='position:absolute;bottom:1px;left:3px;z-index:999' onclick=\"" + nURL + " title='edit Tile..'><span style='visibility:hidden;font-size:13pt;color:"+ btnb + "'>&#9679;</span></div>";
                             }
                             if (_ShowSiteIcon)
@@ -578,7 +578,7 @@ namespace TalveVo
                                                 btnb = "white";
                                             if (!customColor)
                                                 theColor = "";
-                                            string nURL = "javascript:function tdql1(){SP.UI.ModalDialog.showModalDialog({url:'" + colorDialogUrl + theColor.Replace("#", "%23") + "&webid=" + folder.ID + "&icon=" + theIcon + "&iconcolor=" + theIconColor.Replace("#", "%23") + "', title:'Tile Settings', width:'400', dialogReturnValueCallback: function(dialogResult){SP.UI.ModalDialog.RefreshPage(dialogResult)}})}tdql1();event.stopPropagation();\"";
+                                            string nURL = "javascript:function editTile(){SP.UI.ModalDialog.showModalDialog({url:'" + colorDialogUrl + theColor.Replace("#", "%23") + "&webid=" + folder.ID + "&icon=" + theIcon + "&iconcolor=" + theIconColor.Replace("#", "%23") + "', title:'Tile Settings', width:'400', dialogReturnValueCallback: function(dialogResult){SP.UI.ModalDialog.RefreshPage(dialogResult)}})}editTile();event.stopPropagation();\"";
                                             theTitle += "<div class=AESMeditbutton style='position:absolute;bottom:1px;left:3px;z-index:999' onclick=\"" + nURL + " title='edit Tile..'><span style='visibility:hidden;font-size:13pt;color:" + btnb + "'>&#9679;</span></div>";
                                         }
                                         if (_ShowSiteIcon)
