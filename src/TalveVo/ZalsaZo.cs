@@ -280,7 +280,6 @@ namespace TalveVo
 
                         if (chartType == ChartTypes.Tree)
                         {
-                            string theValue = theUrl;
                             string theHTMLText = @"&nbsp;<span class=AETVfolder>" + subSite.Title + "</span>";
                             string theIcon = nodeIcon;
                             if (subSite.WebTemplateId == 9)
@@ -288,7 +287,7 @@ namespace TalveVo
                             else if (subSite.WebTemplateId == 39)
                                 theIcon = publIcon;
 
-                            TreeNode newNode = new TreeNode(theHTMLText, theValue, theIcon, theValue, "_top");
+                            TreeNode newNode = new TreeNode(theHTMLText, theUrl, theIcon, theUrl, "_top");
                             node.ChildNodes.Add(GetNodeItems(subSite, newNode));
                         }
                         else if (chartType == ChartTypes.Orgchart)
@@ -770,7 +769,7 @@ namespace TalveVo
             if (trace)
                 dmp += "<li>PageEditMode=" + isPageEditing + "<br>SiteAdmin=" + isSiteAdmin;
 
-            tileEdit = (isPageEditing || trace) ? true : isSiteAdmin;
+            tileEdit = isPageEditing || trace || isSiteAdmin;
             if (isSPFx)
                 tileEdit = false;
 
@@ -934,7 +933,7 @@ namespace TalveVo
             try
             {
                 System.Web.UI.WebControls.WebParts.WebPartManager wpm = System.Web.UI.WebControls.WebParts.WebPartManager.GetCurrentWebPartManager(this.Page);
-                hasWPM = !(wpm == null);
+                hasWPM = wpm != null;
 
             }
             catch (Exception ex)
@@ -1096,8 +1095,7 @@ namespace TalveVo
                 lit += "    var chart = new google.visualization.OrgChart(document.getElementById('orgchart'));\n";
 
                 cssStyle = @".AESMnodeClass {vertical-align:middle;font-family:Segoe UI;font-size:11px;cursor:default;background-color:" + nodeColor + ";color:white;padding:3px}  .AESMnodeClass A {color:white !important} " + cssStyle;
-                string simpleNode = "";
-                lit += "    chart.draw(data, {allowHtml:true, " + simpleNode + "nodeClass:'AESMnodeClass', size:'" + nodeSize + "'});\n";
+                lit += "    chart.draw(data, {allowHtml:true, nodeClass:'AESMnodeClass', size:'" + nodeSize + "'});\n";
                 lit += "  }\n";
                 lit += "</script>\n";
                 lit += "<div id='orgchart'></div>";
